@@ -16,6 +16,7 @@ namespace DataDisplay_Updater
     public partial class MainWindow : Window
     {
         Object ComPortDisplay;
+        Object ComPortController;
         string DisplayFile;
         string ControllerFile;
         SerialPort DisplayPort;
@@ -41,22 +42,27 @@ namespace DataDisplay_Updater
 
         private void comboBox_Copy_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            ComPortController = ComController.SelectedItem;
         }
 
         private void UpdateController1_Click(object sender, RoutedEventArgs e)
         {
-            Process proc = System.Diagnostics.Process.Start("tyc.exe", "upload Display-Update.hex");
+            Process proc = System.Diagnostics.Process.Start("tyc.exe", "upload --board @" + ComPortController + " Display-Update.hex");
             proc.WaitForExit();
             textBox.Text = "Schritt 1 fertig";
         }
 
         private void UpdateDisplay_Click(object sender, RoutedEventArgs e)
         {
+            Test_Click(sender, e);
+            textBox.Text = "Schritt 2 fertig";
         }
 
         private void UpdateController2_Click(object sender, RoutedEventArgs e)
         {
-           
+            Process proc = System.Diagnostics.Process.Start("tyc.exe", "upload --board @" + ComPortController + " \"" + ControllerFile + "\"");
+            proc.WaitForExit();
+            textBox.Text = "Schritt 3 fertig";
         }
 
         
