@@ -49,20 +49,19 @@ namespace DataDisplay_Updater
         {
             Process proc = System.Diagnostics.Process.Start("tyc.exe", "upload --board @" + ComPortController + " Display-Update.hex");
             proc.WaitForExit();
-            textBox.Text = "Schritt 1 fertig";
+            textBox.Text = proc.ExitCode == 0 ? "Schritt 1 fertig" : "Schritt 1 fehlgeschlagen";
         }
 
         private void UpdateDisplay_Click(object sender, RoutedEventArgs e)
         {
             Test_Click(sender, e);
-            textBox.Text = "Schritt 2 fertig";
         }
 
         private void UpdateController2_Click(object sender, RoutedEventArgs e)
         {
             Process proc = System.Diagnostics.Process.Start("tyc.exe", "upload --board @" + ComPortController + " \"" + ControllerFile + "\"");
             proc.WaitForExit();
-            textBox.Text = "Schritt 3 fertig";
+            textBox.Text = proc.ExitCode == 0 ? "Schritt 3 fertig" : "Schritt 3 fehlgeschlagen";
         }
 
         
@@ -115,11 +114,17 @@ namespace DataDisplay_Updater
 
         private void Test_Click(object sender, RoutedEventArgs e)
         {
+            if (string.IsNullOrEmpty(DisplayFile) || ComPortDisplay == null)
+            {
+                textBox.Text = "Bitte Display-Port und Display-Datei wählen";
+                return;
+            }
             
             FileInfo TFTFile = new FileInfo(DisplayFile);
             long TFTFileLength = TFTFile.Length;
 
             
+            Stop(sender, e);                //close the port of an earlier upload before opening it again
             SerialPort Port = new SerialPort(ComPortDisplay.ToString());
             DisplayPort = Port;
 
@@ -180,6 +185,13 @@ namespace DataDisplay_Updater
                 int sent = 0;
                 while (sent < size)
                 {
+                    //wait for the display's 0x05 to whmi-wri or to the last block before sending the next
+                    if (!System.Threading.SpinWait.SpinUntil(() => serialInData != null && serialInData.Contains("\u0005"), Port.ReadTimeout))
+                    {
+                        textBox.Text = "Display antwortet nicht";
+                        return;
+                    }
+                    serialInData = "";
                     int block = Math.Min(chunk, size - sent);
                     Port.Write(br.ReadBytes(block), 0, block);
                     sent += block;
@@ -187,6 +199,7 @@ namespace DataDisplay_Updater
                     textBoxSerialOut.AppendText(sent.ToString());
                 }
             }
+            textBox.Text = "Schritt 2 fertig";
         }
 
         private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)  //https://tutorialspedia.com/wpf-serial-port-communication/
