@@ -159,10 +159,10 @@ namespace DataDisplay_Updater
             }
             else
             {
-                char[] allowedChars = {',',' '};
+                char[] separators = {',',' '};
                 String code = serialInData;
 
-                string[] tokens = code.Split(allowedChars);
+                string[] tokens = code.Split(separators);
                 foreach (string word in tokens)
                 {
                     textBoxSerialOut.AppendText(word+"\r\n");
