@@ -160,9 +160,8 @@ namespace DataDisplay_Updater
             else
             {
                 char[] separators = {',',' '};
-                String code = serialInData;
 
-                string[] tokens = code.Split(separators);
+                string[] tokens = serialInData.Split(separators);
                 foreach (string word in tokens)
                 {
                     textBoxSerialOut.AppendText(word+"\r\n");
